@@ -1,0 +1,24 @@
+using Network;
+using System;
+
+namespace NostalgiaRust.Extensions
+{
+    internal static class ConnectionEx
+    {
+        public static string IPAddressWithoutPort(this Connection connection)
+        {
+            int num = connection.ipaddress.LastIndexOf(':');
+            return (num != -1) ? connection.ipaddress.Substring(0, num) : connection.ipaddress;
+        }
+
+        /// <summary>
+        /// Only the first four bytes of a new GUID are used, as a 32-bit value.
+        /// </summary>
+        public static IntPtr GenerateGUID()
+        {
+            byte[] bytes = Guid.NewGuid().ToByteArray();
+            uint secondPart = BitConverter.ToUInt32(bytes, 0);
+            return (IntPtr)secondPart;
+        }
+    }
+}
