@@ -5,6 +5,7 @@ using Epic.OnlineServices.Logging;
 using Epic.OnlineServices.Platform;
 using Facepunch.Steamworks.Auth;
 using NostalgiaRust.CloudData;
+using NostalgiaRust.Infrastructure;
 using NostalgiaRust.Logging;
 using Rust;
 using System;

@@ -1,6 +1,7 @@
 using HarmonyLib;
 using System.Linq;
 using Epic.OnlineServices.AntiCheatClient;
+using NostalgiaRust.Commands;
 using NostalgiaRust.EOS;
 using NostalgiaRust.Extensions;
 using NostalgiaRust.Infrastructure;
@@ -109,6 +110,21 @@ namespace NostalgiaRust.Patches
 
             player.ChatMessage("The F7 menu has been replaced with /report.");
             return false;
+        }
+
+        /// <summary>
+        /// A chat line that begins with "/" is a player command: its name and the arguments after
+        /// it, split on spaces. A registered command is called and the line is not sent on.
+        /// </summary>
+        [HarmonyPrefix]
+        [HarmonyPatch(typeof(Chat), nameof(Chat.Send))]
+        static bool ChatCommand(string message)
+        {
+            if (!message.StartsWith("/"))
+                return true;
+
+            var parts = message.Substring(1).Split(' ');
+            return !NostalgiaCommandManager.TryCallCommand(parts[0], parts.Skip(1).ToArray(), LocalPlayer.Entity);
         }
 
         /// <summary>
@@ -306,7 +322,8 @@ namespace NostalgiaRust.Patches
         {
             try
             {
-                var harmony = Harmony.CreateAndPatchAll(typeof(NostalgiaRustPatches));
+                var harmony = new Harmony("NostalgiaRust");
+                harmony.CreateClassProcessor(typeof(NostalgiaRustPatches)).Patch();
 
                 foreach (var patchedMethod in harmony.GetPatchedMethods())
                 {
