@@ -175,7 +175,6 @@ namespace Epic.OnlineServices.Connect
     public struct LoginCallbackInfo
     {
         public Result ResultCode;
-        public object ClientData;
         public ProductUserId LocalUserId;
         public ContinuanceToken ContinuanceToken;
     }
@@ -188,7 +187,6 @@ namespace Epic.OnlineServices.Connect
     public struct CreateUserCallbackInfo
     {
         public Result ResultCode;
-        public object ClientData;
         public ProductUserId LocalUserId;
     }
 
@@ -202,7 +200,7 @@ namespace Epic.OnlineServices.Connect
         /// <summary>Reads the SteamId back out of a hex Steam session ticket.</summary>
         public void Login(ref LoginOptions options, object clientData, OnLoginCallback completionDelegate)
         {
-            var info = new LoginCallbackInfo { ClientData = clientData, ResultCode = Result.InvalidParameters };
+            var info = new LoginCallbackInfo { ResultCode = Result.InvalidParameters };
             byte[] ticket = null;
             try { ticket = Convert.FromHexString(options.Credentials.Token ?? ""); } catch (FormatException) { }
             if (options.Credentials.Type == ExternalCredentialType.SteamSessionTicket && ticket?.Length >= 8)
@@ -217,7 +215,7 @@ namespace Epic.OnlineServices.Connect
 
         public void CreateUser(ref CreateUserOptions options, object clientData, OnCreateUserCallback completionDelegate)
         {
-            var info = new CreateUserCallbackInfo { ClientData = clientData, ResultCode = Result.InvalidParameters };
+            var info = new CreateUserCallbackInfo { ResultCode = Result.InvalidParameters };
             var token = options.ContinuanceToken;
             if (token != null && !users.ContainsKey(token.SteamId))
             {
@@ -241,16 +239,12 @@ namespace Epic.OnlineServices.TitleStorage
 
     public struct ReadFileDataCallbackInfo
     {
-        public object ClientData;
-        public string Filename;
         public ArraySegment<byte> DataChunk;
     }
 
     public struct ReadFileCallbackInfo
     {
         public Result ResultCode;
-        public object ClientData;
-        public string Filename;
     }
 
     public delegate ReadResult OnReadFileDataCallback(ref ReadFileDataCallbackInfo data);
@@ -278,18 +272,18 @@ namespace Epic.OnlineServices.TitleStorage
         public TitleStorageFileTransferRequest ReadFile(ref ReadFileOptions options, object clientData, OnReadFileCompleteCallback completionCallback)
         {
             var path = Path.Combine(Environment.GetEnvironmentVariable("EOS_TITLE_STORAGE") ?? "TitleStorage", options.Filename);
-            var (filename, chunk, onData) = (options.Filename, (int)options.ReadChunkLengthBytes, options.ReadFileDataCallback);
+            var (chunk, onData) = ((int)options.ReadChunkLengthBytes, options.ReadFileDataCallback);
             LoggingInterface.Info("LogEOSTitleStorage", $"Reading {path}");
             PlatformInterface.pending.Enqueue(() =>
             {
-                var info = new ReadFileCallbackInfo { ClientData = clientData, Filename = filename, ResultCode = Result.NotFound };
+                var info = new ReadFileCallbackInfo { ResultCode = Result.NotFound };
                 if (File.Exists(path))
                 {
                     var bytes = File.ReadAllBytes(path);
                     info.ResultCode = Result.Success;
                     for (var offset = 0; offset < bytes.Length && info.ResultCode == Result.Success; offset += chunk)
                     {
-                        var data = new ReadFileDataCallbackInfo { ClientData = clientData, Filename = filename, DataChunk = bytes[offset..Math.Min(offset + chunk, bytes.Length)] };
+                        var data = new ReadFileDataCallbackInfo { DataChunk = bytes[offset..Math.Min(offset + chunk, bytes.Length)] };
                         if (onData(ref data) != ReadResult.RrContinuereading) info.ResultCode = Result.Canceled;
                     }
                 }
@@ -305,14 +299,12 @@ namespace Epic.OnlineServices.AntiCheatClient
     public enum AntiCheatClientMode
     {
         Invalid,
-        ClientServer,
-        PeerToPeer
+        ClientServer
     }
 
     public enum AntiCheatClientViolationType
     {
-        Invalid,
-        IntegrityCatalogNotFound
+        Invalid
     }
 
     public struct AddNotifyClientIntegrityViolatedOptions { }
@@ -334,14 +326,12 @@ namespace Epic.OnlineServices.AntiCheatClient
 
     public struct OnClientIntegrityViolatedCallbackInfo
     {
-        public object ClientData;
         public AntiCheatClientViolationType ViolationType;
         public string ViolationMessage;
     }
 
     public struct OnMessageToServerCallbackInfo
     {
-        public object ClientData;
         public ArraySegment<byte> MessageData;
     }
 
@@ -350,19 +340,19 @@ namespace Epic.OnlineServices.AntiCheatClient
 
     public class AntiCheatClientInterface
     {
-        internal readonly List<(object clientData, OnClientIntegrityViolatedCallback callback)> integrityViolated = new();
-        private readonly List<(object clientData, OnMessageToServerCallback callback)> messageToServer = new();
+        internal readonly List<OnClientIntegrityViolatedCallback> integrityViolated = new();
+        private readonly List<OnMessageToServerCallback> messageToServer = new();
         private ProductUserId session;
 
         public ulong AddNotifyClientIntegrityViolated(ref AddNotifyClientIntegrityViolatedOptions options, object clientData, OnClientIntegrityViolatedCallback notificationFn)
         {
-            integrityViolated.Add((clientData, notificationFn));
+            integrityViolated.Add(notificationFn);
             return (ulong)integrityViolated.Count;
         }
 
         public ulong AddNotifyMessageToServer(ref AddNotifyMessageToServerOptions options, object clientData, OnMessageToServerCallback notificationFn)
         {
-            messageToServer.Add((clientData, notificationFn));
+            messageToServer.Add(notificationFn);
             return (ulong)messageToServer.Count;
         }
 
@@ -390,9 +380,9 @@ namespace Epic.OnlineServices.AntiCheatClient
             var reply = options.Data.ToArray();
             PlatformInterface.pending.Enqueue(() =>
             {
-                foreach (var (clientData, callback) in messageToServer)
+                foreach (var callback in messageToServer)
                 {
-                    var info = new OnMessageToServerCallbackInfo { ClientData = clientData, MessageData = reply };
+                    var info = new OnMessageToServerCallbackInfo { MessageData = reply };
                     callback(ref info);
                 }
             });
