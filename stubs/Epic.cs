@@ -267,7 +267,7 @@ namespace Epic.OnlineServices.TitleStorage
     {
         /// <summary>
         /// Hands the file from the folder that EOS_TITLE_STORAGE names (default TitleStorage) to the
-        /// data callback in chunks, each in a new array, then completes.
+        /// data callback in chunks, as segments of one array, then completes.
         /// </summary>
         public TitleStorageFileTransferRequest ReadFile(ref ReadFileOptions options, object clientData, OnReadFileCompleteCallback completionCallback)
         {
@@ -283,7 +283,7 @@ namespace Epic.OnlineServices.TitleStorage
                     info.ResultCode = Result.Success;
                     for (var offset = 0; offset < bytes.Length && info.ResultCode == Result.Success; offset += chunk)
                     {
-                        var data = new ReadFileDataCallbackInfo { DataChunk = bytes[offset..Math.Min(offset + chunk, bytes.Length)] };
+                        var data = new ReadFileDataCallbackInfo { DataChunk = new ArraySegment<byte>(bytes, offset, Math.Min(chunk, bytes.Length - offset)) };
                         if (onData(ref data) != ReadResult.RrContinuereading) info.ResultCode = Result.Canceled;
                     }
                 }
@@ -340,21 +340,27 @@ namespace Epic.OnlineServices.AntiCheatClient
 
     public class AntiCheatClientInterface
     {
-        internal readonly List<OnClientIntegrityViolatedCallback> integrityViolated = new();
-        private readonly List<OnMessageToServerCallback> messageToServer = new();
+        internal readonly Dictionary<ulong, OnClientIntegrityViolatedCallback> integrityViolated = new();
+        private readonly Dictionary<ulong, OnMessageToServerCallback> messageToServer = new();
+        private ulong lastNotificationId;
         private ProductUserId session;
 
+        /// <summary>Ids start at 1; 0 is never handed out, so removing it does nothing.</summary>
         public ulong AddNotifyClientIntegrityViolated(ref AddNotifyClientIntegrityViolatedOptions options, object clientData, OnClientIntegrityViolatedCallback notificationFn)
         {
-            integrityViolated.Add(notificationFn);
-            return (ulong)integrityViolated.Count;
+            integrityViolated[++lastNotificationId] = notificationFn;
+            return lastNotificationId;
         }
+
+        public void RemoveNotifyClientIntegrityViolated(ulong notificationId) => integrityViolated.Remove(notificationId);
 
         public ulong AddNotifyMessageToServer(ref AddNotifyMessageToServerOptions options, object clientData, OnMessageToServerCallback notificationFn)
         {
-            messageToServer.Add(notificationFn);
-            return (ulong)messageToServer.Count;
+            messageToServer[++lastNotificationId] = notificationFn;
+            return lastNotificationId;
         }
+
+        public void RemoveNotifyMessageToServer(ulong notificationId) => messageToServer.Remove(notificationId);
 
         public Result BeginSession(ref BeginSessionOptions options)
         {
@@ -380,7 +386,7 @@ namespace Epic.OnlineServices.AntiCheatClient
             var reply = options.Data.ToArray();
             PlatformInterface.pending.Enqueue(() =>
             {
-                foreach (var callback in messageToServer)
+                foreach (var callback in messageToServer.Values)
                 {
                     var info = new OnMessageToServerCallbackInfo { MessageData = reply };
                     callback(ref info);

@@ -97,6 +97,7 @@ namespace NostalgiaRust.Tests
         [Fact]
         public void ServerMessagesAreAnsweredAsEACDataWithTheirLength()
         {
+            Game.Run(game.Manager.EOSClient.AuthEOS);
             Connect();
             var output = Game.Run(() =>
             {
@@ -105,6 +106,7 @@ namespace NostalgiaRust.Tests
             });
             Game.Run(EAC.OnLeaveServer);
             Assert.Equal("01030000000a0b0c", Sent(output, Message.Type.EACData));
+            Assert.Single(Regex.Matches(output, "Sent EACData"));
         }
 
         [Fact]

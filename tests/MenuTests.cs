@@ -1,7 +1,9 @@
 using System;
 using System.IO;
 using System.Linq;
+using NostalgiaRust.CloudData;
 using NostalgiaRust.Commands;
+using NostalgiaRust.Infrastructure;
 using UnityEngine;
 using Xunit;
 
@@ -30,6 +32,9 @@ namespace NostalgiaRust.Tests
                 output = Game.Run(() => MainMenuSystem.Open());
                 Assert.Contains("[Warning] [NR]: The title storage manifest has no news", output);
                 Assert.DoesNotContain("News:", output);
+                var downloader = new ManifestDownloader();
+                Game.Run(() => NostalgiaRustManager.Instance.StartCoroutine(downloader.Download()));
+                Assert.Null(downloader.Data);
             }
             finally
             {

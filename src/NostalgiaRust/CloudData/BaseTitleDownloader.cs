@@ -53,14 +53,15 @@ internal abstract class BaseTitleDownloader : IDisposable
     private void ReadFileComplete(ref ReadFileCallbackInfo data)
     {
         completed = true;
-        OnDownloadComplete();
-        NostalgiaLogger.Log("Complete");
+        if (data.ResultCode == Result.Success)
+            OnDownloadComplete();
+        NostalgiaLogger.Log($"Complete: {data.ResultCode}");
     }
 
     private ReadResult ReadFileData(ref ReadFileDataCallbackInfo data)
     {
         NostalgiaLogger.Log("Got chunk");
-        downloadedData.AddRange(data.DataChunk.Array);
+        downloadedData.AddRange(data.DataChunk);
         return ReadResult.RrContinuereading;
     }
 

@@ -37,6 +37,9 @@ namespace NostalgiaRust.EOS
         internal static AntiCheatClientInterface AntiCheatClientInterface;
         public bool Authenticated { get; private set; }
 
+        private ulong integrityViolatedNotificationId;
+        private ulong messageToServerNotificationId;
+
         private Options clientOptions;
         private InitializeOptions initialiseOptions;
 
@@ -153,15 +156,20 @@ namespace NostalgiaRust.EOS
             CancelAuthTicket();
         }
 
+        /// <summary>
+        /// Notifications from an earlier AuthEOS are removed first, so each is handled once.
+        /// </summary>
         private void SetupCallbacks()
         {
+            AntiCheatClientInterface?.RemoveNotifyClientIntegrityViolated(integrityViolatedNotificationId);
             Epic.OnlineServices.AntiCheatClient.AddNotifyClientIntegrityViolatedOptions antiCheatOptions = default;
-            AntiCheatClientInterface?.AddNotifyClientIntegrityViolated(ref antiCheatOptions, null,
-                OnClientIntegrityViolated);
+            integrityViolatedNotificationId = AntiCheatClientInterface?.AddNotifyClientIntegrityViolated(ref antiCheatOptions, null,
+                OnClientIntegrityViolated) ?? 0;
 
+            AntiCheatClientInterface?.RemoveNotifyMessageToServer(messageToServerNotificationId);
             AddNotifyMessageToServerOptions messageOptions = default;
 
-            AntiCheatClientInterface?.AddNotifyMessageToServer(ref messageOptions, null, OnNotifyMessageToServer);
+            messageToServerNotificationId = AntiCheatClientInterface?.AddNotifyMessageToServer(ref messageOptions, null, OnNotifyMessageToServer) ?? 0;
         }
 
         /// <summary>
