@@ -340,7 +340,7 @@ namespace Epic.OnlineServices.AntiCheatClient
 
     public class AntiCheatClientInterface
     {
-        internal readonly Dictionary<ulong, OnClientIntegrityViolatedCallback> integrityViolated = new();
+        private readonly Dictionary<ulong, OnClientIntegrityViolatedCallback> integrityViolated = new();
         private readonly Dictionary<ulong, OnMessageToServerCallback> messageToServer = new();
         private ulong lastNotificationId;
         private ProductUserId session;

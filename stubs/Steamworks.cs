@@ -39,8 +39,8 @@ namespace Facepunch.Steamworks.Auth
     public class Ticket
     {
         public byte[] Data;
-        public bool Cancelled;
 
-        public void Cancel() => Cancelled = true;
+        /// <summary>Nothing holds a ticket here, so there is nothing to release.</summary>
+        public void Cancel() { }
     }
 }
