@@ -195,8 +195,3 @@ namespace UnityEngine
         public static void LogErrorFormat(string format, params object[] args) => LogError(string.Format(format, args));
     }
 }
-
-namespace UnityEngine.Networking
-{
-    public class UnityWebRequest { }
-}

@@ -3,10 +3,6 @@ using Epic.OnlineServices;
 
 using NostalgiaRust.Logging;
 
-using UnityEngine;
-
-using static UnityEngine.Networking.UnityWebRequest;
-
 namespace NostalgiaRust.CloudData;
 
 using System;

@@ -1,18 +1,4 @@
-using Epic.OnlineServices;
-using Epic.OnlineServices.Platform;
-
-using HarmonyLib;
-
-using Network;
-
-using NostalgiaRust.Logging;
-
-using UnityEngine;
-
 namespace NostalgiaRust.CloudData;
-
-using System.Reflection.Emit;
-using Facepunch;
 
 internal class ManifestDownloader : BaseTitleDownloader
 {

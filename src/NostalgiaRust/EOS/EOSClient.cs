@@ -7,9 +7,7 @@ using Facepunch.Steamworks.Auth;
 using NostalgiaRust.CloudData;
 using NostalgiaRust.Infrastructure;
 using NostalgiaRust.Logging;
-using Rust;
 using System;
-using System.IO;
 using System.Text;
 using Application = Rust.Application;
 

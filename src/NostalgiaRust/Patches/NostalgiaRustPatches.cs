@@ -1,13 +1,10 @@
 using HarmonyLib;
 using System.Linq;
-using Epic.OnlineServices.AntiCheatClient;
 using NostalgiaRust.Commands;
 using NostalgiaRust.EOS;
-using NostalgiaRust.Extensions;
 using NostalgiaRust.Infrastructure;
 using UnityEngine;
 using NostalgiaRust.Logging;
-using Epic.OnlineServices;
 
 namespace NostalgiaRust.Patches
 {
