@@ -7,8 +7,8 @@ namespace NostalgiaRust.Extensions
     {
         public static string IPAddressWithoutPort(this Connection connection)
         {
-            int num = connection.ipaddress.LastIndexOf(':');
-            return (num != -1) ? connection.ipaddress.Substring(0, num) : connection.ipaddress;
+            int portSeparator = connection.ipaddress.LastIndexOf(':');
+            return (portSeparator != -1) ? connection.ipaddress.Substring(0, portSeparator) : connection.ipaddress;
         }
 
         /// <summary>
@@ -17,8 +17,8 @@ namespace NostalgiaRust.Extensions
         public static IntPtr GenerateGUID()
         {
             byte[] bytes = Guid.NewGuid().ToByteArray();
-            uint secondPart = BitConverter.ToUInt32(bytes, 0);
-            return (IntPtr)secondPart;
+            uint firstPart = BitConverter.ToUInt32(bytes, 0);
+            return (IntPtr)firstPart;
         }
     }
 }
