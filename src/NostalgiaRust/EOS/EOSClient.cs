@@ -60,7 +60,7 @@ namespace NostalgiaRust.EOS
             }
 
             NostalgiaLogger.Log("EOS authenticating...");
-            AuthResult = null!;
+            AuthResult = null;
 
             SetupCallbacks();
 
@@ -85,7 +85,7 @@ namespace NostalgiaRust.EOS
                     Token = str.ToString(),
                     Type = ExternalCredentialType.SteamSessionTicket
                 },
-                UserLoginInfo = null!,
+                UserLoginInfo = null,
             };
 
             ConnectInterface?.Login(ref loginOptions, null, OnEOSLogin);

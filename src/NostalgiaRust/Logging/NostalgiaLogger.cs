@@ -26,7 +26,7 @@ namespace NostalgiaRust.Logging
         /// </summary>
         public static void LogToFile(string content, LogType type = LogType.Info)
         {
-            var logFilePath = $"nostalgia_rust_log.txt";
+            var logFilePath = "nostalgia_rust_log.txt";
             File.AppendAllText(logFilePath, $"[{DateTime.UtcNow.ToString("dd/MM/yyyy HH:mm:ss")}, {type.ToString().ToUpper()}]: " + content + "\n");
         }
 
